@@ -21,7 +21,7 @@ namespace CommerceServer.Core.Runtime.Configuration
                 connection.Open();
                 var command = connection.CreateCommand();
                 command.CommandText = "SELECT Resource, Property, Value FROM SiteResources WHERE Site = $site";
-                command.Parameters.AddWithValue("$site", siteName ?? string.Empty);
+                command.Parameters.AddWithValue("$site", siteName);
                 using (var reader = command.ExecuteReader())
                 {
                     while (reader.Read())
