@@ -43,9 +43,9 @@ namespace ProfileImport
             int retVal = -1;
             try
             {
-                var exists = new ProfileImportApp(new List<string>(args));
+                var app = new ProfileImportApp(new List<string>(args));
 
-                if (!exists.VerifyArgs())
+                if (!app.VerifyArgs())
                 {
                     Console.WriteLine("\nUsage:\tProfileImport <params>");
                     Console.WriteLine("Used to import existing Commerce Server profiles into Sitecore and create users within Sitecore for those profiles.");
@@ -65,7 +65,7 @@ namespace ProfileImport
                     return 0;
                 }
 
-                bool success = exists.ProcessProfilesAndCreateUsers();
+                bool success = app.ProcessProfilesAndCreateUsers();
                 if (success)
                 {
                     retVal = 0;
