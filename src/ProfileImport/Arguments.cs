@@ -29,7 +29,7 @@ namespace ProfileImport
             parameters = new StringDictionary();
 
             var parserRegex = new Regex("^-{1,2}|^/|=|:", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            var removeHyphenRegex = new Regex("^['\"]?(.*?)['\"]?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            var removeQuotesRegex = new Regex("^['\"]?(.*?)['\"]?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             var currentParameter = (string) null;
             foreach (string arg in args)
@@ -43,7 +43,7 @@ namespace ProfileImport
                         {
                             if (!parameters.ContainsKey(currentParameter))
                             {
-                                split[0] = removeHyphenRegex.Replace(split[0], "$1");
+                                split[0] = removeQuotesRegex.Replace(split[0], "$1");
                                 parameters.Add(currentParameter, split[0]);
                             }
                             currentParameter = null;
@@ -70,7 +70,7 @@ namespace ProfileImport
                         currentParameter = split[1];
                         if (!parameters.ContainsKey(currentParameter))
                         {
-                            split[2] = removeHyphenRegex.Replace(split[2], "$1");
+                            split[2] = removeQuotesRegex.Replace(split[2], "$1");
                             parameters.Add(currentParameter, split[2]);
                         }
                         currentParameter = null;
