@@ -31,7 +31,7 @@ namespace ProfileImport
             var parserRegex = new Regex("^-{1,2}|^/|=|:", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             var removeQuotesRegex = new Regex("^['\"]?(.*?)['\"]?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-            var currentParameter = (string) null;
+            string currentParameter = null;
             foreach (string arg in args)
             {
                 var split = parserRegex.Split(arg, 3);
