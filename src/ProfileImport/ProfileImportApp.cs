@@ -80,8 +80,7 @@ namespace ProfileImport
 
         protected bool VerifyArgs()
         {
-            bool retval = (!string.IsNullOrWhiteSpace(_commandValues["SitecoreConnectStr"]) && !string.IsNullOrWhiteSpace(_commandValues["CSSiteName"]));
-            return retval;
+            return !string.IsNullOrWhiteSpace(_commandValues["SitecoreConnectStr"]) && !string.IsNullOrWhiteSpace(_commandValues["CSSiteName"]);
         }
 
         protected ProfileContext InitProfileContext()
