@@ -86,9 +86,9 @@ namespace ProfileImport
         protected ProfileContext InitProfileContext()
         {
             ProfileContext profileContext = null;
-            var profiles = new CommerceResourceCollection(_commandValues["CSSiteName"]);
+            var resources = new CommerceResourceCollection(_commandValues["CSSiteName"]);
 
-            var resource = profiles["Biz Data Service"];
+            var resource = resources["Biz Data Service"];
             if (resource != null)
             {
                 string profilesConnectionString = resource["s_ProfileServiceConnectionString"].ToString();
